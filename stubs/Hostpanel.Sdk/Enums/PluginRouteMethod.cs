@@ -1,0 +1,8 @@
+// Stands in for the Hostpanel plugin SDK, which no registry serves: only what the Twilio plugin calls.
+namespace Hostpanel.Sdk.Plugins.Enums;
+
+public enum PluginRouteMethod
+{
+    Get,
+    Post,
+}
