@@ -84,11 +84,11 @@ public sealed class DeliveryTests
 
         // The claim is held on an advanced store and on a plain one alike.
         var advanced = new InMemoryPluginStore(TimeProvider.System);
+        await advanced.SetAsync(DeliveryKeys.Lock("evt-held", Harness.FirstOperator), "1", CancellationToken.None);
         foreach (IPluginStore store in new IPluginStore[] { advanced, new PlainStore(advanced) })
         {
             var held = new Harness { Store = store };
             held.Settings[TwilioConfigKeys.OperatorNumbers] = Harness.FirstOperator;
-            await advanced.SetAsync(DeliveryKeys.Lock("evt-held", Harness.FirstOperator), "1", CancellationToken.None);
 
             NotificationDeliveryResult inProgress = await held.Plugin().DeliverAsync(Harness.ToOperators("evt-held"), CancellationToken.None);
 
