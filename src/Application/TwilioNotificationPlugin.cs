@@ -83,7 +83,7 @@ public sealed class TwilioNotificationPlugin : IPluginEndpoints, IPluginStatus, 
             // Sent nothing. Answer "retry later" rather than throwing: Twilio may simply not be set up
             // yet, which is not a fault.
             _logger.LogWarning("Twilio sent nothing for event {EventId}: {Reason}", message.EventId, ex.Message);
-            return NotificationDeliveryResult.RetryLater(reason: "not_configured");
+            return NotificationDeliveryResult.RetryLater(reason: FailureReasons.NotConfigured);
         }
 
         return await notifier.DeliverAsync(message, _store, ct);

@@ -90,7 +90,7 @@ public sealed class TwilioNotifier
         string body = MessageSafety.Clean(
             MessageTemplate.Render(
                 operatorCopy ? _options.OperatorTemplate : _options.ClientTemplate,
-                operatorCopy ? "{text} {link}" : "{text}",
+                operatorCopy ? MessageTemplate.DefaultOperator : MessageTemplate.DefaultClient,
                 message.Text,
                 message.Reference,
                 message.AdminUrl?.AbsoluteUri),
@@ -129,7 +129,7 @@ public sealed class TwilioNotifier
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning("Twilio: event {EventId} could not be delivered to a recipient ({Failure}); the host delivers it again", eventId, ex.GetType().Name);
-            return new(DeliveryOutcome.RetryLater, Reason: "store_unavailable");
+            return new(DeliveryOutcome.RetryLater, Reason: FailureReasons.StoreUnavailable);
         }
     }
 
@@ -149,7 +149,7 @@ public sealed class TwilioNotifier
         if (!await ClaimAsync(store, lockKey, ct))
         {
             // Another run holds this recipient; the host delivers again later.
-            return new(DeliveryOutcome.RetryLater, Reason: "delivery_in_progress");
+            return new(DeliveryOutcome.RetryLater, Reason: FailureReasons.DeliveryInProgress);
         }
 
         try
@@ -227,7 +227,7 @@ public sealed class TwilioNotifier
             {
                 return await SendOnceAsync(to, body, ct);
             }
-            catch (TwilioApiException ex) when (ex.IsRetryable && attempt < 3 && RetryDelays.Before(attempt, ex.RetryAfter) is { } delay)
+            catch (TwilioApiException ex) when (ex.IsRetryable && attempt < RetryDelays.MaxSendAttempts && RetryDelays.Before(attempt, ex.RetryAfter) is { } delay)
             {
                 // Wait, then try again. The recipient's number and the body are not logged.
                 _logger.LogInformation("Twilio is busy ({Failure}); attempt {Attempt} waits {Delay}", ex.Kind, attempt + 1, delay);

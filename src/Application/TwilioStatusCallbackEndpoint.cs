@@ -72,7 +72,7 @@ public sealed class TwilioStatusCallbackEndpoint(string? callbackUrl, string? au
     {
         foreach ((string name, IReadOnlyList<string> values) in call.Headers)
         {
-            if (string.Equals(name, "X-Twilio-Signature", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(name, TwilioSignature.HeaderName, StringComparison.OrdinalIgnoreCase))
             {
                 // When the header is repeated, only its first value is checked.
                 return values.FirstOrDefault();
