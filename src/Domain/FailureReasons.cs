@@ -27,11 +27,11 @@ public static class FailureReasons
     /// </summary>
     public const string UnreadableAnswer = "unreadable_answer";
 
-    /// <summary>A definitive Twilio refusal with no richer code of its own, e.g. an REST error without a code.</summary>
+    /// <summary>A definitive Twilio refusal with no richer code of its own, e.g. a REST error without a code.</summary>
     public const string Refused = "refused";
 
     /// <summary>
-    /// A send request with the same <see cref="SmsDeliveryKeys.For"/> key is already running. No answer exists here.
+    /// A send request with the same <see cref="DeliveryKeys.Lock"/> key is already running. No answer exists here.
     /// </summary>
     public const string DeliveryInProgress = "delivery_in_progress";
 
