@@ -42,8 +42,8 @@ public sealed class TwilioStatusCallbackEndpoint(string? callbackUrl, string? au
             return Reply(HttpStatusCode.Forbidden);
         }
 
-        string messageSid = FormBody.First(fields, "MessageSid");
-        string status = FormBody.First(fields, "MessageStatus");
+        string? messageSid = FormBody.First(fields, "MessageSid");
+        string? status = FormBody.First(fields, "MessageStatus");
         if (!TwilioSids.IsMessageSid(messageSid) || !TwilioMessageStatuses.IsKnown(status))
         {
             // A 200 rather than an error, since a refused callback would only be sent again by

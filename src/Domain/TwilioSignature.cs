@@ -35,7 +35,7 @@ public static class TwilioSignature
         string? header,
         string? url,
         IEnumerable<KeyValuePair<string, string>> parameters,
-        string authToken)
+        string? authToken)
     {
         // A blank input returns false here instead of throwing from Compute.
         if (string.IsNullOrWhiteSpace(header) || string.IsNullOrWhiteSpace(url) || string.IsNullOrEmpty(authToken))
