@@ -3,12 +3,12 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
-using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.WebUtilities;
+using Renrelia.Hostpanel.Plugins.Twilio.Domain;
 
 namespace Hostpanel.Host;
 
-public sealed partial class TwilioStandInHandler(IConfiguration account, ILogger<TwilioStandInHandler> logger) : HttpMessageHandler
+public sealed class TwilioStandInHandler(IConfiguration account, ILogger<TwilioStandInHandler> logger) : HttpMessageHandler
 {
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
@@ -36,7 +36,7 @@ public sealed partial class TwilioStandInHandler(IConfiguration account, ILogger
             var form = QueryHelpers.ParseQuery(request.Content is null ? string.Empty : await request.Content.ReadAsStringAsync(ct));
             string to = form.TryGetValue("To", out var toValues) ? toValues.ToString() : string.Empty;
             string body = form.TryGetValue("Body", out var bodyValues) ? bodyValues.ToString() : string.Empty;
-            if (!E164().IsMatch(to))
+            if (!PhoneNumbers.IsE164(to))
             {
                 return Error(HttpStatusCode.BadRequest, 21211, $"The 'To' number {to} is not a valid phone number.");
             }
@@ -62,7 +62,4 @@ public sealed partial class TwilioStandInHandler(IConfiguration account, ILogger
 
     private static HttpResponseMessage Error(HttpStatusCode status, int code, string message)
         => new(status) { Content = JsonContent.Create(new { code, message, status = (int)status }) };
-
-    [GeneratedRegex(@"^\+[1-9][0-9]{1,14}\z")]
-    private static partial Regex E164();
 }
